@@ -402,6 +402,12 @@ public static class LeafDecayCycle
           if (!anchored)
           {
             BlockUpdateFunctions.Set(node.x, node.y, node.z, 0);
+            AppendCheck(node.x, node.y + 1, node.z);
+            AppendCheck(node.x, node.y - 1, node.z);
+            AppendCheck(node.x + 1, node.y, node.z);
+            AppendCheck(node.x - 1, node.y, node.z);
+            AppendCheck(node.x, node.y, node.z + 1);
+            AppendCheck(node.x, node.y, node.z - 1);
           }
           else
           {
@@ -414,13 +420,6 @@ public static class LeafDecayCycle
           BlockUpdateIndex.AppIndex("leaf-decay",
             new GridCell(node.x, node.y, node.z, node.id));
         }
-
-        AppendCheck(node.x, node.y + 1, node.z);
-        AppendCheck(node.x, node.y - 1, node.z);
-        AppendCheck(node.x + 1, node.y, node.z);
-        AppendCheck(node.x - 1, node.y, node.z);
-        AppendCheck(node.x, node.y, node.z + 1);
-        AppendCheck(node.x, node.y, node.z - 1);
       }
     }
   }
