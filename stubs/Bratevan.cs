@@ -32,8 +32,8 @@ namespace Bratevan
         var stream = listener.AcceptTcpClient().GetStream();
         int clientId = nextId++;
         OnConnect(clientId);
-        stream.Write(BitConverter.GetBytes(clientId));
         lock (clients) clients.Add(clientId, stream);
+        stream.Write(BitConverter.GetBytes(clientId));
         new Thread(() => Receive(clientId, stream)) { IsBackground = true }.Start();
       });
     }
