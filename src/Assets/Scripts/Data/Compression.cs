@@ -14,7 +14,7 @@ namespace Qublock.Data.Serialization.Compression
       var pairs = new List<ushort>();
       for (int i = 0; i < values.Length; i++)
       {
-        if (pairs.Count > 0 && pairs[pairs.Count - 1] == values[i] && pairs[pairs.Count - 2] < ushort.MaxValue)
+        if (pairs.Count > 0 && pairs[pairs.Count - 1] == values[i])
         {
           pairs[pairs.Count - 2]++;
           continue;
