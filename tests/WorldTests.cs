@@ -42,6 +42,7 @@ public class ChestTests
 
     alice.Send(26, 1, 2, 3, new byte[] { 7, 8 });
     alice.Sync();
+    bob.Send(26, 1, 2, 3, new byte[] { 9 });
     bob.Send(24, 1, 2, 3);
     var reopened = bob.Expect(25);
     reopened.GetInt32(); reopened.GetInt32(); reopened.GetInt32();

@@ -24,6 +24,16 @@ public static class ChestLock
     finally { mutex.ReleaseMutex(); }
   }
 
+  public static bool HoldsChest(int user, string chestKey)
+  {
+    mutex.WaitOne();
+    try
+    {
+      return chestLocks.ContainsKey(user) && chestLocks[user] == chestKey;
+    }
+    finally { mutex.ReleaseMutex(); }
+  }
+
   /// <summary>
   /// user only can have one chest lock!
   /// </summary>
@@ -81,14 +91,18 @@ public static class ChestSystem
 
       string chestKey = x + "o" + y + "o" + z;
 
+      //held from the check to the lock, so two players cannot open it at once
+      ChestLock.mutex.WaitOne();
       if (ChestLock.ChestIsLocked(chestKey))
       {
+        ChestLock.mutex.ReleaseMutex();
         //fail silently because its gonna get this packet a lot
         return;
       }
       else
       {
         ChestLock.LockChest(senderId, chestKey);
+        ChestLock.mutex.ReleaseMutex();
 
         var response = new BlitPacket();
         response.Append(x);
@@ -107,6 +121,12 @@ public static class ChestSystem
       int z = packet.GetInt32();
 
       string chestKey = x + "o" + y + "o" + z;
+
+      if (!ChestLock.HoldsChest(senderId, chestKey))
+      {
+        //only the player who opened this chest may save it
+        return;
+      }
 
       ChestLock.UnlockChest(senderId);
       SaveChestData(chestKey, packet.GetByteArray());
