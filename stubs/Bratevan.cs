@@ -1,7 +1,8 @@
 // Stand-in for Bratevan, the TCP and UDP packet servers, written from their callers here.
 // TCP: on accept the client is given the next client id, written first as 4 bytes; frames
 // both ways are int32 packet id, int32 length, payload. UDP: a datagram is int32 packet id,
-// then payload; Relay sends to every address heard from. A handler that throws is logged.
+// then payload; Relay sends to every address heard from. A handler that throws is logged;
+// a TCP frame longer than 1 MiB drops its client.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -18,6 +19,7 @@ namespace Bratevan
     private Dictionary<int, Action<int, byte[]>> handlers = new Dictionary<int, Action<int, byte[]>>();
     private Dictionary<int, NetworkStream> clients = new Dictionary<int, NetworkStream>();
     private int nextId;
+    private const int maxLength = 1 << 20;
 
     public TcpServer(int port)
     {
@@ -71,7 +73,9 @@ namespace Bratevan
         while (true)
         {
           stream.ReadExactly(header);
-          var payload = new byte[BitConverter.ToInt32(header, 4)];
+          int length = BitConverter.ToInt32(header, 4);
+          if (length < 0 || length > maxLength) break;
+          var payload = new byte[length];
           stream.ReadExactly(payload);
           UdpServer.Dispatch(handlers, BitConverter.ToInt32(header, 0),
             (handler) => handler(clientId, payload));

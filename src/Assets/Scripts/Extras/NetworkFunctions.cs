@@ -6,13 +6,23 @@ namespace Qublock.Extras
   public static class NetworkFunctions
   {
     /// <summary>
+    /// the longest message Recv takes; the chunk handshake is a 4-byte client id
+    /// </summary>
+    private const int maxLength = 1 << 20;
+
+    /// <summary>
     /// int32 length, then that many bytes
     /// </summary>
     public static byte[] Recv(Stream stream)
     {
       var length = new byte[4];
       stream.ReadExactly(length);
-      var bytes = new byte[BitConverter.ToInt32(length)];
+      int size = BitConverter.ToInt32(length);
+      if (size < 0 || size > maxLength)
+      {
+        throw new InvalidDataException("Message length " + size + " out of range");
+      }
+      var bytes = new byte[size];
       stream.ReadExactly(bytes);
       return bytes;
     }

@@ -77,6 +77,7 @@ public class ServerManager : MonoBehaviour
           catch (Exception e)
           {
             Logging.Log("ChunkServer", "Chunk Client dropped: " + e.Message);
+            client.Close();
           }
         }) { IsBackground = true }.Start();
       }
