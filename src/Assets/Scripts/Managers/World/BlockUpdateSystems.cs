@@ -252,7 +252,7 @@ public static class GrassCycle
 
 public static class LavaCycle
 {
-  private static int capulator;
+  private static int tickCount;
 
   public static void Scan(int x, int y, int z, ushort placingId)
   {
@@ -267,9 +267,9 @@ public static class LavaCycle
 
   public static void Run()
   {
-    if (capulator++ > 16)
+    if (tickCount++ > 16)
     {
-      capulator = 0;
+      tickCount = 0;
     }
     else
     {
@@ -320,7 +320,7 @@ public static class LavaCycle
 
 public static class LeafDecayCycle
 {
-  private static int capulator = 0;
+  private static int tickCount = 0;
   private static System.Random rng = new System.Random();
 
   public static void Scan(int x, int y, int z, ushort placingId)
@@ -336,9 +336,9 @@ public static class LeafDecayCycle
 
   public static void Run()
   {
-    if (capulator++ > 8)
+    if (tickCount++ > 8)
     {
-      capulator = 0;
+      tickCount = 0;
     }
     else
     {
@@ -455,7 +455,7 @@ public static class LeafDecayCycle
 
 public static class WaterCycle
 {
-  private static int capulator;
+  private static int tickCount;
 
   public static void Scan(int x, int y, int z, ushort placingId)
   {
@@ -470,9 +470,9 @@ public static class WaterCycle
 
   public static void Run()
   {
-    if (capulator++ > 8)
+    if (tickCount++ > 8)
     {
-      capulator = 0;
+      tickCount = 0;
     }
     else
     {
