@@ -19,7 +19,7 @@ public static class BlockUpdateIndex
 {
   private static Mutex mutex = new Mutex();
   private static Dictionary<string, List<GridCell>> index = new Dictionary<string, List<GridCell>>();
-  private static bool __changes = false;
+  private static bool changes = false;
   private static string path = Config.Runtime.Values.WorldPath + "/meta/";
 
   public static bool ChangesToSave()
@@ -27,7 +27,7 @@ public static class BlockUpdateIndex
     mutex.WaitOne();
     try
     {
-      return __changes;
+      return changes;
     }
     finally { mutex.ReleaseMutex(); }
   }
@@ -67,7 +67,7 @@ public static class BlockUpdateIndex
     mutex.WaitOne();
     try
     {
-      __changes = true;
+      changes = true;
       var node = index[key][0];
       index[key].RemoveAt(0);
       return node;
@@ -86,7 +86,7 @@ public static class BlockUpdateIndex
       }
 
       index[key].Add(cell);
-      __changes = true;
+      changes = true;
     }
     finally { mutex.ReleaseMutex(); }
   }
@@ -96,7 +96,7 @@ public static class BlockUpdateIndex
     mutex.WaitOne();
     try
     {
-      if (log == true)
+      if (log)
       {
         Logging.Log("Saved " + index.Count + " indexes..");
         foreach (var kvp in index)
@@ -113,7 +113,7 @@ public static class BlockUpdateIndex
         );
       }
 
-      __changes = false;
+      changes = false;
     }
     finally { mutex.ReleaseMutex(); }
   }
@@ -123,18 +123,18 @@ public static class BlockUpdateIndex
     mutex.WaitOne();
     try
     {
-      foreach (var _ in Directory.GetFiles(path, "*.bui"))
+      foreach (var file in Directory.GetFiles(path, "*.bui"))
       {
-        var tmp = _.Replace('\\', '/');
-        tmp = _.Split('/')[_.Split('/').Length - 1].Split('.')[0];
+        var key = file.Replace('\\', '/');
+        key = file.Split('/')[file.Split('/').Length - 1].Split('.')[0];
 
         index.Add(
-          tmp,
-          (List<GridCell>)Serialization.Deserialize(File.ReadAllBytes(_))
+          key,
+          (List<GridCell>)Serialization.Deserialize(File.ReadAllBytes(file))
         );
       }
 
-      __changes = false;
+      changes = false;
     }
     finally { mutex.ReleaseMutex(); }
   }
