@@ -43,9 +43,9 @@ public static class DriftureInterface
 
       EntityManager.CreateEntity(type, pos, metaData);
     });
-    Network.tcpServer.AddPacket(16, (senderId, rawbytes) =>
+    Network.tcpServer.AddPacket(16, (senderId, rawBytes) =>
     {
-      var packet = new BlitPacket(rawbytes);
+      var packet = new BlitPacket(rawBytes);
       EntityManager.DeleteEntity(packet.GetUInt64());
     });
     Network.tcpServer.AddPacket(17, (senderId, bytes) =>
@@ -66,8 +66,6 @@ public static class DriftureInterface
     });
     Network.udpServer.AddPacket(21, (bytes) =>
     {
-      var rb = new BlitPacket(bytes);
-
       Network.udpServer.Relay(21, bytes);
     });
     Network.tcpServer.AddPacket(18, (senderId, bytes) =>
