@@ -120,7 +120,7 @@ public static class ChunkServer
     var rawBytes = NetworkFunctions.Recv(stream);
     NetworkFunctions.SendOne(stream, 0);
 
-    int clientId = System.BitConverter.ToInt32(rawBytes, 0);
+    int clientId = BitConverter.ToInt32(rawBytes, 0);
 
     if (!ChunkServerCache.ClientEntryValid(clientId))
     {
@@ -143,18 +143,17 @@ public static class ChunkServer
       if (!ChunkServerCache.QueueEmpty(clientId))
       {
         var loc = ChunkServerCache.PopQueue(clientId);
-        var chunkData = Qublock.Data.Serialization.Compression.
-          RunLengthEncoding.Encode(ChunkManager.GetChunkValues(loc));
+        var chunkData = RunLengthEncoding.Encode(ChunkManager.GetChunkValues(loc));
 
-        stream.Write(System.BitConverter.GetBytes(loc.X), 0, 4);
-        stream.Write(System.BitConverter.GetBytes(loc.Y), 0, 4);
-        stream.Write(System.BitConverter.GetBytes(loc.Z), 0, 4);
+        stream.Write(BitConverter.GetBytes(loc.X), 0, 4);
+        stream.Write(BitConverter.GetBytes(loc.Y), 0, 4);
+        stream.Write(BitConverter.GetBytes(loc.Z), 0, 4);
 
         var rawData = new byte[chunkData.Length * 2];
         Buffer.BlockCopy(chunkData, 0, rawData, 0, rawData.Length);
         rawData = GZipCompression.Compress(rawData);
 
-        stream.Write(System.BitConverter.GetBytes(rawData.Length), 0, 4);
+        stream.Write(BitConverter.GetBytes(rawData.Length), 0, 4);
         stream.Write(rawData, 0, rawData.Length);
       }
     }
